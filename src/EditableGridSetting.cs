@@ -14,6 +14,18 @@ using Microsoft.Xrm.Sdk.Query;
 
 public class EditableGridSetting : IPlugin
 {
+    private readonly string licensingServer = "https://productlicensing.example";
+
+    public EditableGridSetting()
+    {
+    }
+
+    public EditableGridSetting(string unsecureConfig, string secureConfig)
+    {
+        if (!string.IsNullOrEmpty(unsecureConfig))
+            licensingServer = unsecureConfig;
+    }
+
     public void Execute(IServiceProvider serviceProvider)
     {
         IPluginExecutionContext context = (IPluginExecutionContext)
@@ -481,7 +493,7 @@ public class EditableGridSetting : IPlugin
     {
         if (productName == "PurchaseManager")
             productName = "PurchaseOrder";
-        string uri = "https://productlicensing.example//ProductLicense/CreateTrailLicense";
+        string uri = licensingServer + "//ProductLicense/CreateTrailLicense";
 
         //Create Web request to get license key
         HttpWebRequest req = (HttpWebRequest)WebRequest.Create(new Uri(uri));
@@ -552,7 +564,7 @@ public class EditableGridSetting : IPlugin
     #region Get License
     private LicenseEntity GetLicense(string orgName, string orgId, string productName)
     {
-        string uri = "https://productlicensing.example/ProductLicense/RetrieveLicence";
+        string uri = licensingServer + "/ProductLicense/RetrieveLicence";
         HttpWebRequest req = (HttpWebRequest)WebRequest.Create(uri);
         req.KeepAlive = false;
         string postDataString = "orgName=" + orgName + "&orgId=" + orgId + "&productName=" + productName;

@@ -81,11 +81,9 @@ namespace EditableGridSettings
                                 NoOfUsers = Convert.ToInt32(NoOfUsersData);
                                 break;
                             case "ExpiryDate":
-                                long ExpiryTicks;
-                                long.TryParse(ele.Value, out ExpiryTicks);
-                                ExpiryDate = new DateTime(ExpiryTicks);
+                                ExpiryDate = DateTime.Parse(ele.Value);
                                 break;
-                            case "RelProdNames":
+                            case "RelatedProdcutNames":
                                 RelProdNames = ele.Value;
                                 break;
                         }

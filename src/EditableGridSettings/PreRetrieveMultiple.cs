@@ -60,7 +60,8 @@ namespace EditableGridSettings
                         Condition1.Values.Add(lnamevalue);
                         Conditions.Add(Condition1);
                         //End
-                                                
+                        if (con1 != null)
+                            context.InputParameters["Query"] = queryExpression;
                     }
                     else 
                     {
