@@ -82,8 +82,7 @@ namespace Stubs
 
         public EntityCollection RetrieveMultiple(QueryBase query)
         {
-            var fetch = query as FetchExpression;
-            QueryExpression expression = fetch != null ? ToQueryExpression(fetch.Query) : (QueryExpression)query;
+            QueryExpression expression = ToQueryExpression(query);
             var result = new EntityCollection { EntityName = expression.EntityName };
             foreach (Entity record in records.Where(r => r.LogicalName == expression.EntityName && expression.Criteria.Conditions.All(c => Meets(r, c))))
                 result.Entities.Add(Copy(record));
@@ -106,6 +105,12 @@ namespace Stubs
                 return response;
             }
             throw new NotSupportedException(request.RequestName);
+        }
+
+        public static QueryExpression ToQueryExpression(QueryBase query)
+        {
+            var fetch = query as FetchExpression;
+            return fetch != null ? ToQueryExpression(fetch.Query) : (QueryExpression)query;
         }
 
         public static QueryExpression ToQueryExpression(string fetchXml)

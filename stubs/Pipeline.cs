@@ -15,11 +15,10 @@ namespace Stubs
         // licensingServer, when given, is EditableGridSetting's unsecure configuration.
         public static EntityCollection RetrieveMultiple(Organization organization, QueryBase query, string licensingServer = null)
         {
-            var fetch = query as FetchExpression;
             var context = new PluginExecutionContext
             {
                 MessageName = "RetrieveMultiple",
-                PrimaryEntityName = (fetch != null ? Organization.ToQueryExpression(fetch.Query) : (QueryExpression)query).EntityName,
+                PrimaryEntityName = Organization.ToQueryExpression(query).EntityName,
                 OrganizationName = organization.Name,
                 OrganizationId = organization.Id,
                 Stage = PreOperation,
