@@ -19,6 +19,7 @@ namespace Stubs
         {
             { "eq", ConditionOperator.Equal },
             { "like", ConditionOperator.Like },
+            { "not-null", ConditionOperator.NotNull },
         };
 
         private readonly List<Entity> records = new List<Entity>();
@@ -121,7 +122,7 @@ namespace Stubs
                 ? new ColumnSet(true)
                 : new ColumnSet(entity.Elements("attribute").Select(a => (string)a.Attribute("name")).ToArray());
             foreach (XElement condition in entity.Elements("filter").Elements("condition"))
-                query.Criteria.AddCondition((string)condition.Attribute("attribute"), Operators[(string)condition.Attribute("operator")], (string)condition.Attribute("value"));
+                query.Criteria.AddCondition((string)condition.Attribute("attribute"), Operators[(string)condition.Attribute("operator")], condition.Attributes("value").Select(v => (object)v.Value).ToArray());
             foreach (XElement order in entity.Elements("order"))
                 query.AddOrder((string)order.Attribute("attribute"), (bool?)order.Attribute("descending") == true ? OrderType.Descending : OrderType.Ascending);
             return query;
@@ -132,6 +133,8 @@ namespace Stubs
             object value;
             if (!record.Attributes.TryGetValue(condition.AttributeName, out value) || value == null)
                 return false;
+            if (condition.Operator == ConditionOperator.NotNull)
+                return true;
             string text = value is OptionSetValue ? ((OptionSetValue)value).Value.ToString() : Convert.ToString(value);
             string wanted = Convert.ToString(condition.Values[0]);
             switch (condition.Operator)

@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel.Design;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -95,6 +96,28 @@ public class PipelineTests
 
         Assert.Equal("PurchaseOrder", fetched.Entities.Single()["lantebex_name"]);
         Assert.StartsWith("PurchaseOrder;lantebex_isvalid:false", (string)queried.Entities.Single()["lantebex_name"]);
+    }
+
+    [Fact]
+    public void QueriesWithoutANameValueAreLeftAsTheyAre()
+    {
+        Organization organization = Contoso(Licensing("7K2-Q9D-XW4P", 5));
+        var notNull = new QueryExpression("lantebex_licensing") { ColumnSet = new ColumnSet(true) };
+        notNull.Criteria.AddCondition("lantebex_name", ConditionOperator.NotNull);
+
+        Assert.Single(Pipeline.RetrieveMultiple(organization, new FetchExpression("<fetch><entity name='lantebex_licensing'><all-attributes /></entity></fetch>"), LicensingServerAddress).Entities);
+        Assert.Single(Pipeline.RetrieveMultiple(organization, new FetchExpression("<fetch><entity name='lantebex_licensing'><all-attributes /><filter><condition attribute='lantebex_name' operator='not-null' /></filter></entity></fetch>"), LicensingServerAddress).Entities);
+        Assert.Single(Pipeline.RetrieveMultiple(organization, notNull, LicensingServerAddress).Entities);
+
+        var byAttribute = new QueryByAttribute("lantebex_licensing");
+        byAttribute.AddAttributeValue("lantebex_name", "PurchaseOrder");
+        var context = new PluginExecutionContext { MessageName = "RetrieveMultiple", PrimaryEntityName = "lantebex_licensing" };
+        context.InputParameters["Query"] = byAttribute;
+        var services = new ServiceContainer();
+        services.AddService(typeof(IPluginExecutionContext), context);
+        services.AddService(typeof(IOrganizationServiceFactory), organization);
+        new PreRetrieveMultiple().Execute(services);
+        Assert.Same(byAttribute, context.InputParameters["Query"]);
     }
 
     [Fact]

@@ -24,6 +24,8 @@ namespace EditableGridSettings
                     if (queryExpression == null)
                     {
                         FetchExpression fetchExpression = context.InputParameters["Query"] as FetchExpression;
+                        if (fetchExpression == null)
+                            return;
 
                         //Converte Fetchxml to queryexpression
                         FetchXmlToQueryExpressionRequest fetchXmlToQueryExpressionRequest = new FetchXmlToQueryExpressionRequest
@@ -41,7 +43,7 @@ namespace EditableGridSettings
                             ConditionExpression conditionExpression = condition;
 
 
-                            if (conditionExpression.AttributeName == "lantebex_name")
+                            if (conditionExpression.AttributeName == "lantebex_name" && conditionExpression.Values.Count > 0)
                             {
                                 con1 = conditionExpression;
                                 DataCollection<object> values = conditionExpression.Values;
@@ -72,7 +74,7 @@ namespace EditableGridSettings
                         {
                             ConditionExpression conditionExpression = condition;
 
-                            if (conditionExpression.AttributeName == "lantebex_name")
+                            if (conditionExpression.AttributeName == "lantebex_name" && conditionExpression.Values.Count > 0)
                             {
                                 con1 = conditionExpression;
                                 DataCollection<object> values = conditionExpression.Values;
