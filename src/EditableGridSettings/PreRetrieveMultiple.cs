@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Query;
 using Microsoft.Crm.Sdk.Messages;
@@ -35,65 +34,55 @@ namespace EditableGridSettings
                         FetchXmlToQueryExpressionResponse fetchXmlToQueryExpressionResponse = (FetchXmlToQueryExpressionResponse)orgservice.Execute(fetchXmlToQueryExpressionRequest);
                         queryExpression = fetchXmlToQueryExpressionResponse.Query;
                         //End
-                        ConditionExpression con1 = null;
-                        string lnamevalue = string.Empty;
+                        ConditionExpression nameCondition = null;
+                        string likeValue = string.Empty;
                         //Removing the condition fromq the qureyexpression and taking the condition value.
-                        foreach (ConditionExpression condition in queryExpression.Criteria.Conditions)
+                        foreach (ConditionExpression conditionExpression in queryExpression.Criteria.Conditions)
                         {
-                            ConditionExpression conditionExpression = condition;
-
 
                             if (conditionExpression.AttributeName == "lantebex_name" && conditionExpression.Values.Count > 0)
                             {
-                                con1 = conditionExpression;
-                                DataCollection<object> values = conditionExpression.Values;
-                                object[] valuesArray = values.ToArray();
-                                lnamevalue = "%" + valuesArray[0].ToString() + "%";
+                                nameCondition = conditionExpression;
+                                likeValue = "%" + conditionExpression.Values[0].ToString() + "%";
                             }
                         }
                         //End
-                        queryExpression.Criteria.Conditions.Remove(con1);
+                        queryExpression.Criteria.Conditions.Remove(nameCondition);
 
                         //Creating the conditon expression again baed on the fetchxml.
-                        DataCollection<ConditionExpression> Conditions = queryExpression.Criteria.Conditions;
-                        ConditionExpression Condition1 = new ConditionExpression();
-                        Condition1.AttributeName = "lantebex_name";
-                        Condition1.Operator = ConditionOperator.Like;
-                        Condition1.Values.Add(lnamevalue);
-                        Conditions.Add(Condition1);
+                        ConditionExpression likeCondition = new ConditionExpression();
+                        likeCondition.AttributeName = "lantebex_name";
+                        likeCondition.Operator = ConditionOperator.Like;
+                        likeCondition.Values.Add(likeValue);
+                        queryExpression.Criteria.Conditions.Add(likeCondition);
                         //End
-                        if (con1 != null)
+                        if (nameCondition != null)
                             context.InputParameters["Query"] = queryExpression;
                     }
                     else 
                     {
-                        ConditionExpression con1 = null;
-                        string strnamevalue = string.Empty;
+                        ConditionExpression nameCondition = null;
+                        string likeValue = string.Empty;
                         //Removing the condition fromq the qureyexpression and taking the condition value.
-                        foreach (ConditionExpression condition in queryExpression.Criteria.Conditions)
+                        foreach (ConditionExpression conditionExpression in queryExpression.Criteria.Conditions)
                         {
-                            ConditionExpression conditionExpression = condition;
-
                             if (conditionExpression.AttributeName == "lantebex_name" && conditionExpression.Values.Count > 0)
                             {
-                                con1 = conditionExpression;
-                                DataCollection<object> values = conditionExpression.Values;
-                                object[] valuesArray = values.ToArray();
-                                strnamevalue = "%" + valuesArray[0].ToString() + "%";
+                                nameCondition = conditionExpression;
+                                likeValue = "%" + conditionExpression.Values[0].ToString() + "%";
                             }
                         }
-                        if (con1 != null)
+                        if (nameCondition != null)
                         {
                             //End
-                            queryExpression.Criteria.Conditions.Remove(con1);
+                            queryExpression.Criteria.Conditions.Remove(nameCondition);
 
                             //Creating the conditon expression again baed on the fetchxml.
-                            DataCollection<ConditionExpression> Conditions = queryExpression.Criteria.Conditions;
-                            ConditionExpression Condition1 = new ConditionExpression();
-                            Condition1.AttributeName = "lantebex_name";
-                            Condition1.Operator = ConditionOperator.Like;
-                            Condition1.Values.Add(strnamevalue);
-                            Conditions.Add(Condition1);
+                            ConditionExpression likeCondition = new ConditionExpression();
+                            likeCondition.AttributeName = "lantebex_name";
+                            likeCondition.Operator = ConditionOperator.Like;
+                            likeCondition.Values.Add(likeValue);
+                            queryExpression.Criteria.Conditions.Add(likeCondition);
                             //End
                         }
 
