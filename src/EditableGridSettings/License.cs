@@ -78,7 +78,7 @@ namespace EditableGridSettings
                             case "NoOfUsers":
                                 int NoOfUsersData;
                                 int.TryParse(ele.Value, out NoOfUsersData);
-                                NoOfUsers = Convert.ToInt32(NoOfUsersData);
+                                NoOfUsers = NoOfUsersData;
                                 break;
                             case "ExpiryDate":
                                 ExpiryDate = DateTime.Parse(ele.Value);

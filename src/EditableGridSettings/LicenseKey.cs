@@ -19,14 +19,11 @@ namespace EditableGridSettings
 
                 data.OrgGuid = OrgId;
                 data.OrgName = OrgName;
-                data.NoOfUsers = Convert.ToInt32(noofusers);
+                data.NoOfUsers = noofusers;
                 data.ExpiryDate = ExpiryDate;
                 data.RelProdNames = RelProdLicNames;
 
-                String ten = data.ToXML;
-                String ers = Encrypt(ten);
-               
-                return ers;
+                return Encrypt(data.ToXML);
             }
             catch (FormatException fex)
             {
